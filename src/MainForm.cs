@@ -860,7 +860,7 @@ namespace Talnotor.App
 
         private Models.AppStudioManifest remoteManifest = null;
         private Models.AppStudioManifest localManifest = null;
-        private static readonly string host = "https://updates.example:8081";
+        private static readonly string host = Environment.GetEnvironmentVariable("TALNOTOR_HOST") ?? "https://updates.example:8081";
         private static readonly string[] downloadHosts = new string[] { host };
         private System.Windows.Forms.Button runBtn;
         private System.Windows.Forms.Button button2;
