@@ -131,7 +131,8 @@ namespace Talnotor.App.Tests
 							if (!ready && form.Controls["statusLab"].Text == "" && Application.OpenForms.Count == 1)
 							{
 								ready = true;
-								onReady?.Invoke(form);
+								// Posted, not called: a box that the action opens must not block this tick.
+								form.BeginInvoke(onReady, form);
 							}
 							if (DateTime.Now > deadline)
 							{
@@ -150,8 +151,8 @@ namespace Talnotor.App.Tests
 					done.SetResult(ex);
 				}
 			});
-			var error = done.Task.Result;
-			if (error != null) throw new Exception("The form failed", error);
+			if (!done.Task.Wait(TimeSpan.FromSeconds(seconds + 30))) throw new TimeoutException("The form's thread hangs");
+			if (done.Task.Result != null) throw new Exception("The form failed", done.Task.Result);
 			return messages;
 		}
 
