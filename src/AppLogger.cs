@@ -70,7 +70,7 @@ namespace Talnotor.App
 							{
 								overWrite = true; //非自定义格式的时间
 							}
-							else if (time.DayOfYear != DateTime.Now.DayOfYear)
+							else if (time.Date != DateTime.Now.Date)
 							{
 								overWrite = true; //日志创建日期不是今天
 							}
