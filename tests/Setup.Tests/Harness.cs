@@ -25,10 +25,10 @@ namespace Talnotor.App.Tests
 	/// </summary>
 	internal static class Harness
 	{
-		public static readonly string Root = Path.Combine(Path.GetTempPath(), "setup-tests-" + Guid.NewGuid().ToString("N"));
+		// One fixed folder, laid anew by each test, so that runs leave no more than one behind.
+		public static readonly string Root = Path.Combine(Path.GetTempPath(), "setup-tests");
 		public static readonly string ServerFolder = Path.Combine(Root, "server");
 		public static readonly string Host;
-		private static readonly Server server;
 		private static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
 
 		static Harness()
@@ -41,16 +41,10 @@ namespace Talnotor.App.Tests
 			Host = "http://127.0.0.1:" + port;
 			Environment.SetEnvironmentVariable("TALNOTOR_HOST", Host);
 			Directory.CreateDirectory(ServerFolder);
-			server = new Server(port, ServerFolder);
-			server.Start();
+			new Server(port, ServerFolder).Start();
 			var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
 			thread.SetApartmentState(ApartmentState.STA);
 			thread.Start();
-			AppDomain.CurrentDomain.ProcessExit += (s, e) =>
-			{
-				server.Dispose();
-				Directory.Delete(Root, true);
-			};
 		}
 
 		public static string AppStudioPath => AppHelper.AppSetupPath(AppType.AppStudio);
