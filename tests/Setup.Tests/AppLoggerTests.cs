@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -34,6 +35,8 @@ namespace Talnotor.App.Tests
 			// A year earlier on the same day of the year: only the year tells the two apart.
 			var yearAgo = new DateTime(now.Year - 1, 1, 1, now.Hour, now.Minute, now.Second).AddDays(now.DayOfYear - 1);
 			var handlerType = typeof(AppLogger).GetNestedType("LoaclFileHandler", BindingFlags.NonPublic);
+			// As in the program, AppLogger is set up (and makes the logs folder) before a handler writes.
+			RuntimeHelpers.RunClassConstructor(typeof(AppLogger).TypeHandle);
 			string[] WriteTo(string name, DateTime opened)
 			{
 				var path = Path.Combine(logs, name);
