@@ -84,11 +84,12 @@ namespace Talnotor.App.Tests
 		[Fact]
 		public void UninstallRemovesBothAppsFromEitherButton()
 		{
-			var appLink = AppHelper.AppSetupPath(AppType.AppLink);
 			// runBtn when both manifests agree, button3 when the server's differs.
 			foreach (var (button, changeServer) in new[] { ("runBtn", false), ("button3", true) })
 			{
 				Harness.Reset();
+				// Asked after the harness has pointed the per-user folders at its own.
+				var appLink = AppHelper.AppSetupPath(AppType.AppLink);
 				Harness.Serve(AppType.AppStudio, "1.0.0", new Dictionary<string, string> { ["readme.txt"] = "one" });
 				Harness.InstallServedAppStudio();
 				Harness.WriteFile(Path.Combine(appLink, "link.txt"), "link");
