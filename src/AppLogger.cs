@@ -58,7 +58,7 @@ namespace Talnotor.App
 				bool overWrite = false; //是否重写
 				if (File.Exists(path))
 				{
-					using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read))
+					using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 					{
 						using (var reader = new StreamReader(fs, Encoding.UTF8))
 						{
@@ -95,7 +95,7 @@ namespace Talnotor.App
 				FileStream fileStream;
 				try
 				{
-					fileStream = new FileStream(path, FileMode.Append, FileAccess.Write);
+					fileStream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.Read);
 				}
 				catch
 				{

@@ -57,12 +57,26 @@ namespace Talnotor.App.Tests
 			Assert.Equal(now.Date, DateTime.Parse(old[0]).Date);
 			Assert.Equal("new line", old[1]);
 			Assert.Equal(new[] { "earlier line", "new line" }, new[] { today[1], today[3] });
+
+			// Today's file still open in another instance: the second writes to a file named with its process id.
+			var open = "open-" + Guid.NewGuid() + ".log";
+			var own = Path.Combine(logs, string.Format("{0}[{1}]_{2}.log", Path.GetFileNameWithoutExtension(Process.GetCurrentProcess().ProcessName), Process.GetCurrentProcess().Id, now.Day));
+			using (var first = (ILoggerHandler)Activator.CreateInstance(handlerType, open))
+			using (var second = (ILoggerHandler)Activator.CreateInstance(handlerType, open))
+			{
+				first.WriteLine("first");
+				second.WriteLine("second");
+			}
+			Assert.Equal("first", ReadLines(Path.Combine(logs, open))[1]);
+			Assert.Equal("second", ReadLines(own)[1]);
+			File.Delete(Path.Combine(logs, open));
+			File.Delete(own);
 		}
 	}
 
 	/// <summary>
-	/// Records every line that AppLogger hands its handlers while it is open. Mono opens the log
-	/// file for writing with no sharing, so this process can't read the file while it is open.
+	/// Records every line that AppLogger hands its handlers while it is open. AppLogger holds today's
+	/// file open for writing, and File.ReadAllText lets no writer share the file, so it can't read it.
 	/// </summary>
 	internal sealed class LogCapture : ILoggerHandler
 	{
