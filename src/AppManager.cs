@@ -142,7 +142,7 @@ namespace Talnotor.App
 				using (var archive = ArchiveFactory.Create(ArchiveType.Zip))
 				{
 					archive.AddAllFromDirectory(dir);
-					archive.SaveTo(file, new ZipWriterOptions(CompressionType.LZMA)
+					archive.SaveTo(file, new ZipWriterOptions(CompressionType.Deflate)
 					{
 						DeflateCompressionLevel = CompressionLevel.Level4
 					});
