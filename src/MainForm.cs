@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
@@ -290,34 +291,41 @@ namespace Talnotor.App
                 progressBar2.Maximum = downCount;
             });
 
-            Queue<KeyValuePair<string, Models.AppManifest.DataItem>> downFiles = new Queue<KeyValuePair<string, Models.AppManifest.DataItem>>();
+            ConcurrentQueue<KeyValuePair<string, Models.AppManifest.DataItem>> downFiles = new ConcurrentQueue<KeyValuePair<string, Models.AppManifest.DataItem>>();
             var t1 = Task.Factory.StartNew(async () =>
             {
-                foreach (var remoteItem in willDowns)
+                try
                 {
-                    AppManager.InvokeOnUiThreadIfRequired(this, () =>
+                    foreach (var remoteItem in willDowns)
                     {
-                        downLab.Text = remoteItem.Name;
-                    });
+                        AppManager.InvokeOnUiThreadIfRequired(this, () =>
+                        {
+                            downLab.Text = remoteItem.Name;
+                        });
 
-                    string url = $"{host}/api/app/download/{remoteItem.Name}?dir={HttpUtility.UrlEncode(remoteItem.Directory)}";
-                    string tempFile = await Download(url);
-                    var appFile = new FileInfo(tempFile);
-                    if (!appFile.Exists || appFile.Length <= 0)
-                    {
-                        MessageBox.Show(AppManager.GetString("Failed download file"), AppManager.GetString("Error"), MessageBoxButtons.OK);
-                        return;
-                    }
-                    downFiles.Enqueue(new KeyValuePair<string, Models.AppManifest.DataItem>(appFile.FullName, remoteItem));
-                };
-                downFiles.Enqueue(new KeyValuePair<string, Models.AppManifest.DataItem>("endqueue", null));
+                        string url = $"{host}/api/app/download/{remoteItem.Name}?dir={HttpUtility.UrlEncode(remoteItem.Directory)}";
+                        string tempFile = await Download(url);
+                        var appFile = new FileInfo(tempFile);
+                        if (!appFile.Exists || appFile.Length <= 0)
+                        {
+                            MessageBox.Show(AppManager.GetString("Failed download file"), AppManager.GetString("Error"), MessageBoxButtons.OK);
+                            return false;
+                        }
+                        downFiles.Enqueue(new KeyValuePair<string, Models.AppManifest.DataItem>(appFile.FullName, remoteItem));
+                    };
+                    return true;
+                }
+                finally
+                {
+                    downFiles.Enqueue(new KeyValuePair<string, Models.AppManifest.DataItem>("endqueue", null));
+                }
             }, TaskCreationOptions.LongRunning);
 
             while (true)
             {
                 if (downFiles.Count > 0)
                 {
-                    var item = downFiles.Dequeue();
+                    downFiles.TryDequeue(out var item);
                     if (item.Key == "endqueue")
                     {
                         break;
@@ -352,6 +360,11 @@ namespace Talnotor.App
                     });
                 }
                 await Task.Delay(100);
+            }
+
+            if (!await await t1)
+            {
+                return;
             }
 
             foreach (var localItem in localFiles)
@@ -533,7 +546,7 @@ namespace Talnotor.App
 
         private async Task InstallDepend(IEnumerable<Models.AppManifest.DependItem> dependList)
         {
-            var depends = new Queue<Models.AppManifest.DependItem>();
+            var depends = new ConcurrentQueue<Models.AppManifest.DependItem>();
             Task<Task> task = Task.Factory.StartNew(async () =>
             {
                 if (dependList != null && dependList.Any())
@@ -600,7 +613,7 @@ namespace Talnotor.App
             {
                 if (depends.Count > 0)
                 {
-                    var dep = depends.Dequeue();
+                    depends.TryDequeue(out var dep);
                     if (dep.Name == "endqueue")
                     {
                         break;

@@ -63,6 +63,17 @@ namespace Talnotor.App.Tests
 			Assert.False(File.Exists(Path.Combine(Harness.AppStudioPath, "old.txt")));
 			Assert.Equal("1.0.1", InstalledManifest().Version);
 			Assert.Equal(3, InstalledManifest().Files.Count);
+
+			// A file gone from the server once the window has its manifest: the error ends the upgrade.
+			Harness.Serve(AppType.AppStudio, "1.0.2", new Dictionary<string, string> { ["readme.txt"] = "three" });
+			var failed = Harness.Run(form =>
+			{
+				File.Delete(Path.Combine(Harness.ServerFolder, "1", "readme.txt"));
+				Harness.Button(form, "runBtn").PerformClick();
+			}, 20);
+
+			Assert.StartsWith("Application error: ", Assert.Single(failed));
+			Assert.Equal("1.0.1", InstalledManifest().Version);
 		}
 
 		[Fact]
