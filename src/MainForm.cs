@@ -101,6 +101,7 @@ namespace Talnotor.App
             if (!AppManager.CloseApp())
             {
                 OnCompleted(AppManager.GetString("Failed to end the application"));
+                return;
             }
 
             AppManager.InvokeOnUiThreadIfRequired(this, () =>
@@ -140,6 +141,7 @@ namespace Talnotor.App
             if (!AppManager.CloseApp())
             {
                 OnCompleted(AppManager.GetString("Failed to end the application"));
+                return;
             }
 
             try
