@@ -22,16 +22,16 @@ namespace Talnotor.App
 		/// Opens its stream on the first write and reopens it whenever the day of year changes; all
 		/// writes share one lock, so handlers can be called from any thread.
 		/// </summary>
-		private class LoaclFileHandler : ILoggerHandler
+		private class LocalFileHandler : ILoggerHandler
 		{
 			private int lastday = 0;
 			private StreamWriter writer;
-			private readonly string param;
+			private readonly string fileName;
 			private readonly object lockWriter;
 
-			public LoaclFileHandler(string param)
+			public LocalFileHandler(string fileName)
 			{
-				this.param = param;
+				this.fileName = fileName;
 				this.lockWriter = new object();
 			}
 
@@ -129,7 +129,7 @@ namespace Talnotor.App
 					if (now.DayOfYear != lastday)
 					{
 						if (writer != null) { writer.Dispose(); writer = null; }
-						writer = CreateStream(param);
+						writer = CreateStream(fileName);
 						lastday = now.DayOfYear;
 					}
 					writer.WriteLine(log);
@@ -159,7 +159,7 @@ namespace Talnotor.App
 			var processName = Process.GetCurrentProcess().ProcessName;
 			logName = Path.GetFileNameWithoutExtension(processName);
 			//文件处理器
-			handlers = new List<ILoggerHandler>() { new LoaclFileHandler(null) };
+			handlers = new List<ILoggerHandler>() { new LocalFileHandler(null) };
 		}
 		#endregion
 

@@ -34,7 +34,7 @@ namespace Talnotor.App.Tests
 			var now = DateTime.Now;
 			// A year earlier on the same day of the year: only the year tells the two apart.
 			var yearAgo = new DateTime(now.Year - 1, 1, 1, now.Hour, now.Minute, now.Second).AddDays(now.DayOfYear - 1);
-			var handlerType = typeof(AppLogger).GetNestedType("LoaclFileHandler", BindingFlags.NonPublic);
+			var handlerType = typeof(AppLogger).GetNestedType("LocalFileHandler", BindingFlags.NonPublic);
 			// As in the program, AppLogger is set up (and makes the logs folder) before a handler writes.
 			RuntimeHelpers.RunClassConstructor(typeof(AppLogger).TypeHandle);
 			string[] WriteTo(string name, DateTime opened)
