@@ -62,9 +62,9 @@ namespace Talnotor.App
 				// Null is returned both when the body cannot be parsed and when the server reports
 				// Success false. The raw body is logged only in those cases, not for non-success
 				// HTTP status codes.
-				if (ResultData<AppStudioManifest>.TryGetContent(result, out var rng) && rng.Success)
+				if (ResultData<AppStudioManifest>.TryGetContent(result, out var resultData) && resultData.Success)
 				{
-					return rng.Data;
+					return resultData.Data;
 				}
 				else
 				{
@@ -89,9 +89,9 @@ namespace Talnotor.App
 			if (response != null && response.IsSuccessStatusCode)
 			{
 				var result = await response.Content.ReadAsStringAsync();
-				if (ResultData<AppManifest>.TryGetContent(result, out var rng) && rng.Success)
+				if (ResultData<AppManifest>.TryGetContent(result, out var resultData) && resultData.Success)
 				{
-					return rng.Data;
+					return resultData.Data;
 				}
 				else
 				{
@@ -255,16 +255,16 @@ namespace Talnotor.App
 				(IWshRuntimeLibrary.WshShell)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
 			// The Start menu shortcut and the desktop shortcut get identical target, working
 			// folder and description.
-			var createShortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(startMenuPath);
-			createShortcut.TargetPath = inputPath;
-			createShortcut.WorkingDirectory = setupPath;
-			createShortcut.Description = app.Description;
-			createShortcut.Save();
-			var createShortcut2 = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(outputPath);
-			createShortcut2.TargetPath = inputPath;
-			createShortcut2.WorkingDirectory = setupPath;
-			createShortcut2.Description = app.Description;
-			createShortcut2.Save();
+			var startMenuShortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(startMenuPath);
+			startMenuShortcut.TargetPath = inputPath;
+			startMenuShortcut.WorkingDirectory = setupPath;
+			startMenuShortcut.Description = app.Description;
+			startMenuShortcut.Save();
+			var desktopShortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(outputPath);
+			desktopShortcut.TargetPath = inputPath;
+			desktopShortcut.WorkingDirectory = setupPath;
+			desktopShortcut.Description = app.Description;
+			desktopShortcut.Save();
 
 		}
 
@@ -291,11 +291,11 @@ namespace Talnotor.App
 			var processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension("AppStudio.exe"));
 			if (processes != null && processes.Length > 0)
 			{
-				foreach (var pro in processes)
+				foreach (var process in processes)
 				{
 					try
 					{
-						pro.Kill();
+						process.Kill();
 					}
 					catch
 					{
