@@ -294,7 +294,7 @@ namespace Talnotor.App
             });
 
             ConcurrentQueue<KeyValuePair<string, Models.AppManifest.DataItem>> downFiles = new ConcurrentQueue<KeyValuePair<string, Models.AppManifest.DataItem>>();
-            var t1 = Task.Factory.StartNew(async () =>
+            var downloadTask = Task.Factory.StartNew(async () =>
             {
                 try
                 {
@@ -364,17 +364,17 @@ namespace Talnotor.App
                 await Task.Delay(100);
             }
 
-            if (!await await t1)
+            if (!await await downloadTask)
             {
                 return;
             }
 
             foreach (var localItem in localFiles)
             {
-                var it = from remoteItem in remoteFiles
-                         where remoteItem.Name.Equals(localItem.Name, StringComparison.OrdinalIgnoreCase) && remoteItem.Directory.Equals(localItem.Directory, StringComparison.OrdinalIgnoreCase)
-                         select remoteItem;
-                if (it.Any())
+                var sameItems = from remoteItem in remoteFiles
+                                where remoteItem.Name.Equals(localItem.Name, StringComparison.OrdinalIgnoreCase) && remoteItem.Directory.Equals(localItem.Directory, StringComparison.OrdinalIgnoreCase)
+                                select remoteItem;
+                if (sameItems.Any())
                 {
                     continue;
                 }
