@@ -553,9 +553,8 @@ namespace Talnotor.App
             {
                 if (dependList != null && dependList.Any())
                 {
-                    foreach (var item in dependList)
+                    foreach (var dep in dependList)
                     {
-                        var dep = item;
                         // 检查依赖项是否存在
                         AppLogger.Info($"检查程序依赖项: {dep.Name}");
                         try
@@ -660,8 +659,7 @@ namespace Talnotor.App
 
         private async Task<string> GetDownloadHost()
         {
-            var req = downloadHosts.ToList();
-            foreach (var h in req)
+            foreach (var h in downloadHosts)
             {
                 if (await AppManager.OnlineTest(h))
                 {
@@ -679,7 +677,7 @@ namespace Talnotor.App
                 return false;
             }
 
-            var task = Task.Run(() =>
+            return await Task.Run(() =>
             {
                 System.Diagnostics.Process process = new System.Diagnostics.Process();
                 process.StartInfo.WorkingDirectory = Path.GetDirectoryName(dep.FileName);
@@ -696,7 +694,6 @@ namespace Talnotor.App
 
                 return false;
             });
-            return await task;
         }
 
         private async Task<bool> SetupApp(string host, AppType appType, Models.AppManifest appManifest)
