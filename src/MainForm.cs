@@ -191,7 +191,7 @@ namespace Talnotor.App
             #region appLink
             {
                 AppLogger.Info($"获取AppLink程序清单");
-                var link = await AppManager.GetAppManifest(host, 2);
+                var link = await AppManager.GetAppManifest(host, (int)AppType.AppLink);
                 apps.Add(AppType.AppLink, link);
             }
             #endregion
